@@ -6,6 +6,7 @@ using System.IO;
 using System.Windows.Forms;
 using System.Text;
 using System.Xml.Serialization;
+using System.Xml.Linq;
 
 namespace LibphonenumberVelnofenWrapper
 {
@@ -169,7 +170,12 @@ namespace LibphonenumberVelnofenWrapper
                 writeLog("Building Metadata...metaDataFile.Name : " + metaDataFile.Name);
                 // The collection is static and replaced on each call, so all instances share the
                 // metadata that was loaded last.
-                phoneMetaDataCollection = PhoneNumbers.BuildMetadataFromXml.BuildPhoneMetadataCollection(metaDataFile, false, false);
+                PhoneMetadataCollection.Builder metaDataBuilder = PhoneMetadataCollection.CreateBuilder();
+                foreach (XElement territory in XDocument.Load(metaDataFile).Root.Element("territories").Elements("territory"))
+                {
+                    metaDataBuilder.AddMetadata(PhoneNumbers.BuildMetadataFromXml.LoadCountryMetadata((string)territory.Attribute("id"), territory, false, false));
+                }
+                phoneMetaDataCollection = metaDataBuilder.Build();
 
                 writeLog("Closing File...");
                 metaDataFile.Close();
