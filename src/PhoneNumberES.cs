@@ -34,7 +34,7 @@ namespace LibphonenumberVelnofenWrapper
         /// Static state is shared by all COM instances and is not guarded against use from several
         /// threads.
         /// </summary>
-        private static PhoneMetadataCollection phoneMetaDataCollection;
+        private static PhoneMetadataCollection phoneMetaDataCollection = PhoneMetadataCollection.CreateBuilder().Build();
         private static string countryPrefixList;
         private static String lastError;
         private static PhoneNumberUtil phoneNumberUtil;
@@ -71,7 +71,7 @@ namespace LibphonenumberVelnofenWrapper
                     serializedResponse += ",NationalNumber=" + String.Concat(phoneNumber.NationalNumber);
                 }
                 serializedResponse += ",CountryCode=" + String.Concat(phoneNumber.CountryCode) + ",CountryCodeSource=";
-                serializedResponse += countryCodeSource.ToString() + ",NationalNumber=" + String.Concat(phoneNumber.NationalNumber);
+                serializedResponse += countryCodeSource.ToString() + ",NationalNumber=" + phoneNumberUtil.GetNationalSignificantNumber(phoneNumber);
                 serializedResponse += ",RegionCode=" + phoneNumberUtil.GetRegionCodeForCountryCode(phoneNumber.CountryCode);
                 serializedResponse += ",NumberType=" + phoneNumberUtil.GetNumberType(phoneNumber).ToString();
                 if (phoneNumberUtil.IsNANPACountry(phoneNumberUtil.GetRegionCodeForCountryCode(phoneNumber.CountryCode)))
@@ -107,11 +107,11 @@ namespace LibphonenumberVelnofenWrapper
                 serializedResponse += ",Message=" + lastError;
 
                 // A prefix of 0 has no region, so error results include samples only when a prefix
-                // was given.
+                // was given. A prefix without a region of its own gives empty samples.
                 if (prefix != 0)
                 {
-                    serializedResponse += ",SampleFormatFixed=" + String.Concat(phoneNumberUtil.GetExampleNumberForType(phoneNumberUtil.GetRegionCodeForCountryCode(prefix), PhoneNumberType.FIXED_LINE).NationalNumber)
-                        + ",SampleFormatMobile=" + String.Concat(phoneNumberUtil.GetExampleNumberForType(phoneNumberUtil.GetRegionCodeForCountryCode(prefix), PhoneNumberType.MOBILE).NationalNumber);
+                    serializedResponse += ",SampleFormatFixed=" + String.Concat(phoneNumberUtil.GetExampleNumberForType(phoneNumberUtil.GetRegionCodeForCountryCode(prefix), PhoneNumberType.FIXED_LINE)?.NationalNumber)
+                        + ",SampleFormatMobile=" + String.Concat(phoneNumberUtil.GetExampleNumberForType(phoneNumberUtil.GetRegionCodeForCountryCode(prefix), PhoneNumberType.MOBILE)?.NationalNumber);
                     writeLog(serializedResponse);
                 }
             }
@@ -147,23 +147,21 @@ namespace LibphonenumberVelnofenWrapper
 
         public int BuildMetadataFromXml([In, MarshalAs(UnmanagedType.LPStr)] string XMLFilePath)
         {
+            System.IO.FileStream metaDataFile = null;
             try
             {
                 // The log stream is opened once per process and shared by every instance.
                 // FileShare.ReadWrite lets other readers see it while it is open, and
-                // FileMode.Open starts writing at offset 0, overwriting older text rather than
-                // appending.
+                // FileMode.Append adds to the text of earlier runs.
                 if (log == null)
                 {
                     if (!System.IO.File.Exists("PhoneValidation.log"))
                         System.IO.File.Create("PhoneValidation.log").Close();
-                    // The file is created first because FileMode.Open fails when the file does not
-                    // exist.
-                    log = new System.IO.FileStream("PhoneValidation.log", System.IO.FileMode.Open, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+                    log = new System.IO.FileStream("PhoneValidation.log", System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
                 }
 
                 writeLog("Metadata file : " + XMLFilePath);
-                System.IO.FileStream metaDataFile = new System.IO.FileStream(
+                metaDataFile = new System.IO.FileStream(
                     XMLFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read
                     );
 
@@ -182,12 +180,14 @@ namespace LibphonenumberVelnofenWrapper
             }
             catch (Exception ex)
             {
+                if (metaDataFile != null)
+                    metaDataFile.Close();
                 MessageBox.Show("Exception : " + ex.Message);
                 writeLog(ex.StackTrace);
             }
 
             // This runs even when loading failed. If no collection was ever loaded,
-            // phoneMetaDataCollection is null here and the loop below throws outside the try.
+            // phoneMetaDataCollection is still empty here, so the count is 0 and the list empty.
             countryPrefixList = "";
 
             writeLog("Getting Prefixes...");
@@ -242,14 +242,24 @@ namespace LibphonenumberVelnofenWrapper
             if (!regionCode.Equals("ZZ"))
             {
                 writeLog("Parsing using country code.");
-                cleanedPhoneNumber = phoneNumberUtil.ParseAndKeepRawInput(phoneNumber, regionCode);
-                // For Italy, a parse that loses the leading zero is repeated with "0" put in
-                // front, so that the zero is kept as part of the national number.
-                if (regionCode.Equals("IT") && !cleanedPhoneNumber.HasItalianLeadingZero)
+                try
                 {
-                    cleanedPhoneNumber = phoneNumberUtil.ParseAndKeepRawInput(C_ITALIAN_LEADING_NUMBER + phoneNumber, regionCode);
+                    cleanedPhoneNumber = phoneNumberUtil.ParseAndKeepRawInput(phoneNumber, regionCode);
+                    // For Italy, a parse that loses the leading zero and is no valid number is
+                    // repeated with "0" put in front, so that the zero is kept as part of the
+                    // national number. Valid numbers without the zero, such as mobiles, stay.
+                    if (regionCode.Equals("IT") && !cleanedPhoneNumber.HasItalianLeadingZero && !phoneNumberUtil.IsValidNumber(cleanedPhoneNumber))
+                    {
+                        cleanedPhoneNumber = phoneNumberUtil.ParseAndKeepRawInput(C_ITALIAN_LEADING_NUMBER + phoneNumber, regionCode);
+                    }
+                    return serializePhoneNumber(cleanedPhoneNumber, cleanedPhoneNumber.CountryCodeSource, prefix);
                 }
-                return serializePhoneNumber(cleanedPhoneNumber, cleanedPhoneNumber.CountryCodeSource, prefix);
+                catch (NumberParseException)
+                {
+                    writeLog("Not a valid Phone Number string.");
+                    lastError = "Not a valid Phone Number String";
+                    return serializePhoneNumber(new PhoneNumber(), PhoneNumber.Types.CountryCodeSource.UNSPECIFIED, prefix);
+                }
             }
 
             List<PhoneNumber> matchedNumbers = new List<PhoneNumber>();
@@ -329,12 +339,20 @@ namespace LibphonenumberVelnofenWrapper
                                     break;
                                 }
                             }
+                            else
+                            {
+                                // A NANP number in national format is kept the same way, ahead of
+                                // local matches in other regions.
+                                CC = phoneMetaDataIterator.CountryCode;
+                                failsafeNumber = cleanedPhoneNumber;
+                                countryCodeSource = cleanedPhoneNumber.CountryCodeSource;
+                            }
                         }
                     }
                 }
 
-                // 9999 is the sentinel for "no country code was found in the number". Only the
-                // NANP branch sets CC without returning.
+                // 9999 is the sentinel for "no NANP number was found". Only the NANP branch sets CC
+                // without returning.
                 if (CC != 9999)
                 {
                     writeLog("National Number : " + failsafeNumber.NationalNumber.ToString() + " Country Code : " + failsafeNumber.CountryCode.ToString() + " CtryCd Source : " + countryCodeSource.ToString());
@@ -354,6 +372,7 @@ namespace LibphonenumberVelnofenWrapper
                     writeLog("Found Unique Match for " + phoneNumberUtil.GetRegionCodeForCountryCode(matchedNumbers[0].CountryCode));
                     return serializePhoneNumber(matchedNumbers[0], matchedNumbers[0].CountryCodeSource, prefix);
                 }
+                lastError = "Not a valid Phone Number String";
             }
             catch (NumberParseException)
             {
@@ -363,8 +382,8 @@ namespace LibphonenumberVelnofenWrapper
                 lastError = "Not a valid Phone Number String";
             }
 
-            // This is reached on a parse error or when no region matched. In the no-match case
-            // lastError is still empty, so an empty PhoneNumber is reported as OK.
+            // This is reached on a parse error or when no region matched. Both set lastError, so
+            // an error is reported.
             return serializePhoneNumber(new PhoneNumber(), PhoneNumber.Types.CountryCodeSource.UNSPECIFIED, prefix);
         }
     }

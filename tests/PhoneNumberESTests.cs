@@ -44,22 +44,28 @@ public class PhoneNumberESTests
             phoneNumbers.ValidatePhoneNumber("01 42 68 53 00", "ZZ", 33));
         Assert.Equal("OK,,NationalNumber=612345678,CountryCode=33,CountryCodeSource=FROM_DEFAULT_COUNTRY,NationalNumber=612345678,RegionCode=FR,NumberType=MOBILE,IsNANPA=FALSE",
             phoneNumbers.ValidatePhoneNumber("06 12 34 56 78", "ZZ", 33));
+        Assert.Equal("ERROR,Message=Not a valid Phone Number String,SampleFormatFixed=123456789,SampleFormatMobile=612345678",
+            phoneNumbers.ValidatePhoneNumber("abc", "ZZ", 33));
     }
 
     [Fact]
-    public void ValidatePhoneNumber_Italy_PutsTheLeadingZeroBack()
+    public void ValidatePhoneNumber_Italy_PutsTheLeadingZeroBackOnlyWhereItIsLost()
     {
-        Assert.StartsWith("OK,,NationalNumber=0612345678,CountryCode=39,CountryCodeSource=FROM_DEFAULT_COUNTRY,NationalNumber=612345678,RegionCode=IT,",
+        Assert.StartsWith("OK,,NationalNumber=0612345678,CountryCode=39,CountryCodeSource=FROM_DEFAULT_COUNTRY,NationalNumber=0612345678,RegionCode=IT,",
             phoneNumbers.ValidatePhoneNumber("612345678", "ZZ", 39));
+        Assert.StartsWith("OK,,NationalNumber=3123456789,CountryCode=39,CountryCodeSource=FROM_DEFAULT_COUNTRY,NationalNumber=3123456789,RegionCode=IT,NumberType=MOBILE,",
+            phoneNumbers.ValidatePhoneNumber("312 345 6789", "ZZ", 39));
     }
 
     [Theory]
     [InlineData("+33 1 42 68 53 00", "OK,,NationalNumber=142685300,CountryCode=33,CountryCodeSource=FROM_NUMBER_WITH_PLUS_SIGN,NationalNumber=142685300,RegionCode=FR,NumberType=FIXED_LINE,IsNANPA=FALSE")]
     [InlineData("0041 44 668 18 00", "OK,,NationalNumber=446681800,CountryCode=41,CountryCodeSource=FROM_NUMBER_WITH_IDD,NationalNumber=446681800,RegionCode=CH,NumberType=FIXED_LINE,IsNANPA=FALSE")]
     [InlineData("+1 650 253 0000", "OK,,NationalNumber=6502530000,CountryCode=1,CountryCodeSource=FROM_NUMBER_WITH_PLUS_SIGN,NationalNumber=6502530000,RegionCode=US,NumberType=FIXED_LINE_OR_MOBILE,IsNANPA=TRUE")]
+    [InlineData("650 253 0000", "OK,,NationalNumber=6502530000,CountryCode=1,CountryCodeSource=FROM_DEFAULT_COUNTRY,NationalNumber=6502530000,RegionCode=US,NumberType=FIXED_LINE_OR_MOBILE,IsNANPA=TRUE")]
     [InlineData("4930123456", "OK,,NationalNumber=30123456,CountryCode=49,CountryCodeSource=FROM_NUMBER_WITHOUT_PLUS_SIGN,NationalNumber=30123456,RegionCode=DE,NumberType=FIXED_LINE,IsNANPA=FALSE")]
     [InlineData("41446681800", "OK,,NationalNumber=446681800,CountryCode=41,CountryCodeSource=FROM_NUMBER_WITH_PLUS_SIGN,NationalNumber=446681800,RegionCode=CH,NumberType=FIXED_LINE,IsNANPA=FALSE")]
     [InlineData("abc", "ERROR,Message=Not a valid Phone Number String")]
+    [InlineData("123", "ERROR,Message=Not a valid Phone Number String")]
     public void ValidatePhoneNumber_WithoutPrefix_ScansTheLoadedRegions(string number, string expected)
     {
         Assert.Equal(expected, phoneNumbers.ValidatePhoneNumber(number, "ZZ", 0));
