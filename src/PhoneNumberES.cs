@@ -192,17 +192,17 @@ namespace LibphonenumberVelnofenWrapper
 
             writeLog("Getting Prefixes...");
             int invalidInt;
-            List<String> subLists = new List<String>();
+            List<String> listedRegionIds = new List<String>();
             foreach (PhoneMetadata phoneMetaDataIterator in phoneMetaDataCollection.MetadataList)
             {
                 // This uses the same digit-Id rule as the region scan. Duplicate region Ids are
                 // listed once, so the result has the form "FR=33,DE=49," with a trailing comma.
                 if (!(int.TryParse(phoneMetaDataIterator.Id, out invalidInt)))
                 {
-                    if (!subLists.Contains(phoneMetaDataIterator.Id))
+                    if (!listedRegionIds.Contains(phoneMetaDataIterator.Id))
                     {
                         countryPrefixList += phoneMetaDataIterator.Id + "=" + phoneMetaDataIterator.CountryCode.ToString() + ",";
-                        subLists.Add(phoneMetaDataIterator.Id);
+                        listedRegionIds.Add(phoneMetaDataIterator.Id);
                     }
                 }
             }
