@@ -191,13 +191,12 @@ namespace LibphonenumberVelnofenWrapper
             countryPrefixList = "";
 
             writeLog("Getting Prefixes...");
-            int invalidInt;
             List<String> listedRegionIds = new List<String>();
             foreach (PhoneMetadata phoneMetaDataIterator in phoneMetaDataCollection.MetadataList)
             {
                 // This uses the same digit-Id rule as the region scan. Duplicate region Ids are
                 // listed once, so the result has the form "FR=33,DE=49," with a trailing comma.
-                if (!(int.TryParse(phoneMetaDataIterator.Id, out invalidInt)))
+                if (!(int.TryParse(phoneMetaDataIterator.Id, out _)))
                 {
                     if (!listedRegionIds.Contains(phoneMetaDataIterator.Id))
                     {
@@ -219,7 +218,6 @@ namespace LibphonenumberVelnofenWrapper
         public string ValidatePhoneNumber(String phoneNumber, string regionCode = "ZZ", int prefix = 0)
         {
             lastError = "";
-            int intFailSafe;
             int matches = 0;
             int CC = 9999;
             // This stays empty unless the NANP branch parses into it. It is what gets returned
@@ -270,7 +268,7 @@ namespace LibphonenumberVelnofenWrapper
                     // Entries whose Id is all digits describe non-geographic numbering plans
                     // rather than regions, so they are skipped. Parsing against them as a region
                     // would not make sense.
-                    if (!(int.TryParse(phoneMetaDataIterator.Id, out intFailSafe)))
+                    if (!(int.TryParse(phoneMetaDataIterator.Id, out _)))
                     {
                         writeLog("Trying country : " + phoneMetaDataIterator.Id);
                         cleanedPhoneNumber = phoneNumberUtil.ParseAndKeepRawInput(phoneNumber, phoneMetaDataIterator.Id);
