@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.IO;
 using System.Windows.Forms;
 using System.Text;
-using System.Xml.Serialization;
 using System.Xml.Linq;
 
 namespace LibphonenumberVelnofenWrapper
